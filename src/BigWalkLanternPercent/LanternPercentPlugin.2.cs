@@ -13,51 +13,6 @@ using UnityEngine.SceneManagement;
 
 namespace BigWalkLanternPercent
 {
-    [BepInPlugin("com.lannonix.lanternpercent", "Lantern Percent Counter", "1.0.0")]
-    public class LanternPercentPlugin : BasePlugin
-    {
-        public static ConfigEntry<int> FontSizeEntry;
-        public static ConfigEntry<int> ColorIndexEntry;
-        public static ConfigEntry<bool> ShowPercentageEntry;
-
-        public override void Load()
-        {
-            FontSizeEntry = Config.Bind("HUD", "FontSize", 36, "Font size for the lantern percentage HUD.");
-            ColorIndexEntry = Config.Bind("HUD", "ColorIndex", 1, "Color index for the HUD: 1 Orange, 2 Yellow, 3 Green, 4 Cyan, 5 Blue, 6 Purple, 7 Pink, 8 Red.");
-            ShowPercentageEntry = Config.Bind("HUD", "ShowPercentage", false, "Whether to include the percentage value in the HUD.");
-
-            try
-            {
-                GameObject hudObj = new GameObject("LanternPercentHUD");
-                // The HUD object survives scene loads, so the counter and compass logic keep
-                // running across worlds.
-                UnityEngine.Object.DontDestroyOnLoad(hudObj);
-                hudObj.AddComponent<TextBehaviour>();
-                Log.LogInfo("Lantern Percent Compass Plugin loaded successfully!");
-            }
-            catch (Exception ex)
-            {
-                Log.LogError("Error loading Lantern Percent HUD plugin: " + ex.Message);
-            }
-        }
-
-        public static void SaveHudSettings(int fontSize, int colorIndex, bool showPercentage)
-        {
-            try
-            {
-                // A null entry means Load has not bound the config yet, in which case the write is
-                // skipped.
-                if (FontSizeEntry != null) FontSizeEntry.Value = fontSize;
-                if (ColorIndexEntry != null) ColorIndexEntry.Value = colorIndex;
-                if (ShowPercentageEntry != null) ShowPercentageEntry.Value = showPercentage;
-            }
-            catch (Exception ex)
-            {
-                Debug.LogWarning("[LanternPercent] Failed to save HUD settings: " + ex.Message);
-            }
-        }
-    }
-
     public class TextBehaviour : MonoBehaviour
     {
         private static readonly Color[] HudCounterColors = {
