@@ -338,11 +338,6 @@ namespace BigWalkLanternPercent
             return false;
         }
 
-        void LateUpdate()
-        {
-            TickCompass();
-        }
-
         public void TickCompass()
         {
             // Setup is retried lazily, because the needle mesh may not exist yet when Start runs.
