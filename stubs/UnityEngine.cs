@@ -36,13 +36,7 @@ namespace UnityEngine
             return copy;
         }
 
-        public static GameObject Instantiate(GameObject original, Transform parent)
-        {
-            GameObject copy = Copy(original, parent);
-            copy.transform.localPosition = original.transform.localPosition;
-            copy.transform.localRotation = original.transform.localRotation;
-            return copy;
-        }
+        public static GameObject Instantiate(GameObject original, Transform parent) => Copy(original, parent);
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
@@ -233,8 +227,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
