@@ -217,12 +217,10 @@ namespace Host
         /// <summary>What the frame drew and, where the purple compass exists, where its needle points.</summary>
         public string Report()
         {
-            GuiDraw label = Engine.Drawn.LastOrDefault(d => d.Text != null);
+            GuiDraw label = HudLabel;
             string hud = label == null ? "HUD draws nothing" : $"HUD \"{label.Text}\" size {label.FontSize} colour #{ColorUtility.ToHtmlStringRGB(label.Color)}";
-            int others = Engine.Drawn.Count(d => d.Text == null) - (label == null ? 0 : 1);
-            string text = $"[{Time.unscaledTime:F2}s] {hud}; other textures {others}\n  buoys:";
-            for (int n = 1; n <= Buoys.Length; n++)
-                text += $" {n} {(IsLit(n) ? "lit" : "unlit")} #{ColorUtility.ToHtmlStringRGB(Buoys[n - 1].transform.GetComponentInChildren<Light>(true).color)}";
+            string text = $"[{Time.unscaledTime:F2}s] {hud}; other textures {OtherTextures}\n  buoys:";
+            for (int n = 1; n <= Buoys.Length; n++) text += $" {n} {(IsLit(n) ? "lit" : "unlit")} #{BuoyColour(n)}";
             Prop compass = PurpleCompass;
             if (compass != null)
             {
@@ -233,6 +231,12 @@ namespace Host
             }
             return text + "\n  save: " + string.Join(" ", SaveManager.values.Select(kv => $"{kv.Key}={kv.Value}"));
         }
+
+        /// <summary>The label the HUD drew this frame, and how many other textures (the fireworks' sparks) beside its box.</summary>
+        public static GuiDraw HudLabel => Engine.Drawn.LastOrDefault(d => d.Text != null);
+        public static int OtherTextures => Engine.Drawn.Count(d => d.Text == null) - (HudLabel == null ? 0 : 1);
+
+        public string BuoyColour(int n) => ColorUtility.ToHtmlStringRGB(Buoys[n - 1].transform.GetComponentInChildren<Light>(true).color);
 
         public bool IsLit(int n) => Buoys[n - 1].transform.Find("Kernal").Find("bouyLight").gameObject.activeInHierarchy;
 

@@ -12,7 +12,7 @@ namespace BigWalk.Tests
     public class BuoyTests
     {
         private static string[] LightColours(Game game) =>
-            game.Buoys.Select(b => World.Hex(b.transform.GetComponentInChildren<Light>(true).color)).ToArray();
+            Enumerable.Range(1, game.Buoys.Length).Select(game.BuoyColour).ToArray();
 
         private static Color Opaque(Color c) => new Color(c.r, c.g, c.b);
 

@@ -36,8 +36,8 @@ namespace BigWalk.Tests
         }
 
         public static string Log => log.ToString();
-        public static GuiDraw Label => Engine.Drawn.LastOrDefault(d => d.Text != null);
-        public static int Sparks => Engine.Drawn.Count(d => d.Text == null) - (Label == null ? 0 : 1);
+        public static GuiDraw Label => Game.HudLabel;
+        public static int Sparks => Game.OtherTextures;
         public static string Hex(Color c) => ColorUtility.ToHtmlStringRGB(c);
 
         public static Transform Part(Component root, string name) =>
