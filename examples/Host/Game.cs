@@ -17,7 +17,7 @@ namespace Host
     public class Game
     {
         public static readonly Vector3 MapRoomSpot = new Vector3(-121.6115f, 48.8635f, -505.5f);
-        public const uint CompassAssetIdBase = 0x8B00000;
+        public const uint CompassAssetIdBase = 146815488;
         private static readonly Vector3[] BuoySpots =
         {
             new Vector3(-150f, 45f, -420f), new Vector3(-60f, 50f, -560f), new Vector3(-200f, 44f, -600f), new Vector3(-30f, 42f, -470f),

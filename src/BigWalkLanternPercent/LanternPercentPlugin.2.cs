@@ -65,7 +65,7 @@ namespace BigWalkLanternPercent
         private const ushort BaseCustomTicket = 58624; // 0xE500
 
         // Custom compass networking & spawn
-        private const uint CustomCompassAssetIdBase = 145752064u; // 0x8B00000
+        private const uint CustomCompassAssetIdBase = 146815488u; // 0x8B00000
         private const int SessionSeedCount = 256;
         private const float SaveRestoreDelaySeconds = 6f;
 
@@ -504,7 +504,7 @@ namespace BigWalkLanternPercent
             try
             {
                 // If we already have custom handlers registered, we are done
-                if (NetworkClient.spawnHandlers != null && NetworkClient.spawnHandlers.ContainsKey(145752065u))
+                if (NetworkClient.spawnHandlers != null && NetworkClient.spawnHandlers.ContainsKey(146815489u))
                 {
                     return;
                 }

@@ -110,7 +110,7 @@ namespace BigWalk.Tests
             float needle = host.NeedleBearing();
 
             var client = World.Start("BigWalkLanternPercent", clientSeed: seed);
-            Assert.Equal(256, NetworkClient.spawnHandlers.Keys.Count(id => id >= 0x8B00000 && id <= 0x8B000FF));
+            Assert.Equal(256, NetworkClient.spawnHandlers.Keys.Count(id => id >= Game.CompassAssetIdBase && id <= Game.CompassAssetIdBase + 255));
             client.Wait(1f);
             Assert.Null(client.PurpleCompass);
             client.Run("spawn");
