@@ -275,6 +275,8 @@ namespace BigWalkLanternPercent
                     currentTrackedBuoyLight = null;
                     currentTrackedBuoyKey = null;
                     HasUnlitBuoy = false;
+                    totalBuoys = 0;
+                    litBuoys = 0;
                     buoyKeyCache.Clear();
                     buoyVibrantColors.Clear();
                     buoyLastLitState.Clear();
@@ -1083,6 +1085,10 @@ namespace BigWalkLanternPercent
                     SessionSeed = UnityEngine.Random.Range(1, 256);
                 }
                 receivedNetworkSeed = SessionSeed; // Host doesn't rely on replication
+
+                // The lost and found flag is read only once there is a template to build the
+                // compass from, so a spawn retried for a late template still finds it set.
+                if (GetOrCaptureCompassTemplate() == null) return;
 
                 bool inLaf;
                 Vector3 targetSpawnPos = DetermineSpawnPosition(out inLaf);

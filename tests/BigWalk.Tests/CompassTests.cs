@@ -94,6 +94,16 @@ namespace BigWalk.Tests
             game.Reload();
             game.Wait(0.6f);
             AssertAt(Game.MapRoomSpot, game.PurpleCompass);
+
+            // A carried compass still goes to the lost and found when the map's compass loads late.
+            game = World.Start("BigWalkLanternPercent");
+            SaveManager.SetIntValue(CarriedFlag, 1);
+            game.MapCompass.name = "MapCompassNotYetLoaded";
+            game.Wait(0.6f);
+            Assert.Null(game.PurpleCompass);
+            game.MapCompass.name = "CompassProp";
+            game.Wait(1f / 60f);
+            AssertAt(new Vector3(-60f, 40f, -400f), game.PurpleCompass);
         }
 
         [Fact]

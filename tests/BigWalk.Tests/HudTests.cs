@@ -44,7 +44,7 @@ namespace BigWalk.Tests
             WorldManager.isReadyForEffects = false;
             game.SetLit(2, true);
             game.Wait(1f);
-            Assert.Equal("Lit Buoys: 1 / 4", World.Label.Text);
+            Assert.Null(World.Label);
             WorldManager.isReadyForEffects = true;
             game.Wait(0.6f);
             Assert.Equal("Lit Buoys: 2 / 4", World.Label.Text);
