@@ -395,7 +395,7 @@ namespace BigWalkLanternPercent
                             {
                                 lastSavedAttachmentState = isAttached;
                                 SaveManager.SetIntValue(
-                                    "lantern_percent_compass_laf",
+                                    TextBehaviour.LostAndFoundSaveKey,
                                     isAttached ? 1 : 0);
                             }
                         }
@@ -445,7 +445,7 @@ namespace BigWalkLanternPercent
                         // opposite to the dial's local +Z. Atan2(x, z) gives 0 for a target
                         // straight ahead, so a target due ahead yields 180 and one to the local
                         // right (x=1, z=0) yields 270.
-                        float angle = (Mathf.Atan2(dirLocal.x, dirLocal.z) * Mathf.Rad2Deg) + 180f;
+                        float angle = (Mathf.Atan2(dirLocal.x, dirLocal.z) * Mathf.Rad2Deg) + TextBehaviour.NeedleMeshAngleOffset;
                         customNeedle.localRotation = Quaternion.Euler(0, angle, 0) * baseNeedleLocalRotation;
                     }
                 }

@@ -65,7 +65,7 @@ namespace BigWalkLanternPercent
         private const ushort BaseCustomTicket = 58624; // 0xE500
 
         // Custom compass networking & spawn
-        private const uint CustomCompassAssetIdBase = 146815488u; // 0x8B00000
+        private const uint CustomCompassAssetIdBase = 146815488u; // 0x8C03A00
         private const int SessionSeedCount = 256;
         private const float SaveRestoreDelaySeconds = 6f;
 
@@ -309,7 +309,7 @@ namespace BigWalkLanternPercent
                         {
                             // The upper bound of Random.Range(int,int) is exclusive, so this
                             // yields 1 to 255 and fits the 256-id asset range.
-                            SessionSeed = UnityEngine.Random.Range(1, 256);
+                            SessionSeed = UnityEngine.Random.Range(1, SessionSeedCount);
                             receivedNetworkSeed = SessionSeed;
                             Debug.Log($"[LanternPercent] Host initialized SessionSeed = {SessionSeed}");
                         }
@@ -506,7 +506,7 @@ namespace BigWalkLanternPercent
             try
             {
                 // If we already have custom handlers registered, we are done
-                if (NetworkClient.spawnHandlers != null && NetworkClient.spawnHandlers.ContainsKey(146815489u))
+                if (NetworkClient.spawnHandlers != null && NetworkClient.spawnHandlers.ContainsKey(CustomCompassAssetIdBase + 1))
                 {
                     return;
                 }
@@ -522,7 +522,7 @@ namespace BigWalkLanternPercent
                 }
 
                 // Register range of 256 custom asset IDs so clients properly sync any random SessionSeed spawned by the host
-                for (uint offset = 0; offset < 256; offset++)
+                for (uint offset = 0; offset < SessionSeedCount; offset++)
                 {
                     uint customAssetId = CustomCompassAssetIdBase + offset;
                     NetworkClient.RegisterSpawnHandler(customAssetId, cachedSpawnDelegate, cachedUnspawnDelegate);
@@ -541,7 +541,7 @@ namespace BigWalkLanternPercent
             {
                 // Derive SessionSeed from assetId to bypass network replication race conditions
                 int inferredSeed = (int)assetId - (int)CustomCompassAssetIdBase;
-                if (inferredSeed > 0 && inferredSeed < 256)
+                if (inferredSeed > 0 && inferredSeed < SessionSeedCount)
                 {
                     receivedNetworkSeed = inferredSeed;
                     SessionSeed = inferredSeed;
@@ -1080,9 +1080,9 @@ namespace BigWalkLanternPercent
             try
             {
                 // Generate random SessionSeed if not already set
-                if (SessionSeed <= 0 || SessionSeed >= 256)
+                if (SessionSeed <= 0 || SessionSeed >= SessionSeedCount)
                 {
-                    SessionSeed = UnityEngine.Random.Range(1, 256);
+                    SessionSeed = UnityEngine.Random.Range(1, SessionSeedCount);
                 }
                 receivedNetworkSeed = SessionSeed; // Host doesn't rely on replication
 
