@@ -596,7 +596,7 @@ namespace BigWalkLanternPercent
                 {
                     foreach (char c in text)
                     {
-                        hash ^= (uint)c;
+                        hash ^= c;
                         hash *= 16777619u;
                     }
                 }
@@ -807,13 +807,11 @@ namespace BigWalkLanternPercent
                 float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                 float speed = UnityEngine.Random.Range(50f, 250f);
                 
-                Color c = new Color(baseColor.r, baseColor.g, baseColor.b, 1f);
-
                 activeSparks.Add(new Spark
                 {
                     position = new Vector2(x, y),
                     velocity = new Vector2(Mathf.Cos(angle) * speed, Mathf.Sin(angle) * speed),
-                    color = c,
+                    color = new Color(baseColor.r, baseColor.g, baseColor.b, 1f),
                     lifetime = UnityEngine.Random.Range(1.0f, 2.5f)
                 });
             }
@@ -1360,8 +1358,7 @@ namespace BigWalkLanternPercent
                         GenerateVictoryTextPalette(64, currentSessionSeed);
                     }
 
-                    string staticMsg = "Congratulations on Completing Lantern Percent!!!";
-                    displayText = MakeVibrantVictoryText(staticMsg, currentSessionSeed);
+                    displayText = MakeVibrantVictoryText("Congratulations on Completing Lantern Percent!!!", currentSessionSeed);
                 }
                 else
                 {
