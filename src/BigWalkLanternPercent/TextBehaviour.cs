@@ -703,7 +703,7 @@ namespace BigWalkLanternPercent
             }
         }
 
-        private void ApplyVibrantBuoyColor(PropKernal buoyProp, Transform buoyTransform, Transform lightTransform, Color vibrantColor, bool isLit)
+        private void ApplyVibrantBuoyColor(PropKernal kernal, Transform buoyTransform, Transform lightTransform, Color vibrantColor, bool isLit)
         {
             try
             {
@@ -712,7 +712,7 @@ namespace BigWalkLanternPercent
                 pureColor.a = 1f;
 
                 // 1. Update PropertyBlockHelper colorSettings (robust masking and emission intensity)
-                PropertyBlockHelper[] helpers = buoyProp.GetComponentsInChildren<PropertyBlockHelper>(true);
+                PropertyBlockHelper[] helpers = kernal.GetComponentsInChildren<PropertyBlockHelper>(true);
                 if (helpers != null)
                 {
                     foreach (PropertyBlockHelper helper in helpers)
@@ -735,7 +735,7 @@ namespace BigWalkLanternPercent
                 }
 
                 // 2. Update MeshRenderer materials directly and any child mesh blocks
-                MeshRenderer[] meshRenderers = buoyProp.GetComponentsInChildren<MeshRenderer>(true);
+                MeshRenderer[] meshRenderers = kernal.GetComponentsInChildren<MeshRenderer>(true);
                 if (meshRenderers != null)
                 {
                     foreach (MeshRenderer renderer in meshRenderers)
@@ -744,29 +744,29 @@ namespace BigWalkLanternPercent
                         
                         // The renderer's existing block is read first so that properties not set
                         // here are kept.
-                        MaterialPropertyBlock cleanBlock = new MaterialPropertyBlock();
-                        renderer.GetPropertyBlock(cleanBlock);
+                        MaterialPropertyBlock block = new MaterialPropertyBlock();
+                        renderer.GetPropertyBlock(block);
 
                         // Strong defensive targeting: match named transform or standard names
                         if (renderer.gameObject.name == "LobbyFlareMesh")
                         {
                             // Specific lobby flare glow target (always vibrant)
-                            cleanBlock.SetColor("_MainColor", vibrantColor);
-                            cleanBlock.SetColor("_TintColor", vibrantColor);
-                            cleanBlock.SetColor("_Color", vibrantColor);
+                            block.SetColor("_MainColor", vibrantColor);
+                            block.SetColor("_TintColor", vibrantColor);
+                            block.SetColor("_Color", vibrantColor);
                         }
                         else if (renderer.transform == buoyTransform || renderer.gameObject.name.StartsWith("buoy", StringComparison.OrdinalIgnoreCase))
                         {
                             // Clean whole-buoy tint (pure hue, stays distinct from other buoys' hues). Only the
                             // _TintColor/_MainColor/_Color/_BaseColor overrides — no emission/white property writes, which
                             // would blend the hue toward white.
-                            cleanBlock.SetColor("_TintColor", pureColor);
-                            cleanBlock.SetColor("_MainColor", vibrantColor);
-                            cleanBlock.SetColor("_Color", pureColor);
-                            cleanBlock.SetColor("_BaseColor", pureColor);
+                            block.SetColor("_TintColor", pureColor);
+                            block.SetColor("_MainColor", vibrantColor);
+                            block.SetColor("_Color", pureColor);
+                            block.SetColor("_BaseColor", pureColor);
                         }
 
-                        renderer.SetPropertyBlock(cleanBlock);
+                        renderer.SetPropertyBlock(block);
                     }
                 }
 
@@ -776,7 +776,7 @@ namespace BigWalkLanternPercent
                     Light l = lightTransform.GetComponent<Light>();
                     if (l != null) l.color = vibrantColor;
                 }
-                Light[] childLights = buoyProp.GetComponentsInChildren<Light>(true);
+                Light[] childLights = kernal.GetComponentsInChildren<Light>(true);
                 if (childLights != null)
                 {
                     foreach (Light l in childLights)
@@ -926,22 +926,22 @@ namespace BigWalkLanternPercent
             // none of its scripts run Awake or OnEnable. The finally block restores the source to
             // its previous state even if the copy throws.
             bool originalActive = templateProp.gameObject.activeSelf;
-            GameObject tempClone;
+            GameObject templateCopy;
             try
             {
                 templateProp.gameObject.SetActive(false);
-                tempClone = UnityEngine.Object.Instantiate(templateProp.gameObject, templateHolder);
+                templateCopy = UnityEngine.Object.Instantiate(templateProp.gameObject, templateHolder);
             }
             finally
             {
                 if (originalActive) templateProp.gameObject.SetActive(true);
             }
 
-            tempClone.name = "CompassProp_LP_Template";
-            tempClone.SetActive(false); // inert
+            templateCopy.name = "CompassProp_LP_Template";
+            templateCopy.SetActive(false); // inert
 
             // Clear sceneId from the inert template
-            NetworkIdentity tni = tempClone.GetComponent<NetworkIdentity>();
+            NetworkIdentity tni = templateCopy.GetComponent<NetworkIdentity>();
             if (tni != null)
             {
                 // A cleared sceneId stops Mirror from treating clones of the template as the scene
@@ -949,7 +949,7 @@ namespace BigWalkLanternPercent
                 tni.sceneId = 0UL;
             }
 
-            compassTemplate = tempClone;
+            compassTemplate = templateCopy;
             return compassTemplate;
         }
 
@@ -1171,7 +1171,7 @@ namespace BigWalkLanternPercent
                 int currentTotal = 0;
                 int currentLit = 0;
 
-                System.Collections.Generic.List<UnlitBuoyEntry> tempList = new System.Collections.Generic.List<UnlitBuoyEntry>();
+                System.Collections.Generic.List<UnlitBuoyEntry> unlitBuoys = new System.Collections.Generic.List<UnlitBuoyEntry>();
 
                 foreach (PropKernal kernal in allKernals)
                 {
@@ -1252,7 +1252,7 @@ namespace BigWalkLanternPercent
                             // the compass targets the same one. The seed mix differs from the
                             // colour seed, so target order is independent of the buoy colours.
                             int priorityScore = DeterministicHash(deterministicKey, currentSessionSeed * 104729 + 31);
-                            tempList.Add(new UnlitBuoyEntry
+                            unlitBuoys.Add(new UnlitBuoyEntry
                             {
                                 buoyTransform = buoyTransform,
                                 lightTransform = lightTransform,
@@ -1305,7 +1305,7 @@ namespace BigWalkLanternPercent
                 // Pick shared target unlit buoy (session-seed offset priority sorting)
                 if (worldReadyTime > 0 && (Time.unscaledTime - worldReadyTime) >= 6.0f && sessionSeedReady)
                 {
-                    if (AllBuoysLit || tempList.Count == 0)
+                    if (AllBuoysLit || unlitBuoys.Count == 0)
                     {
                         currentTrackedBuoy = null;
                         currentTrackedBuoyLight = null;
@@ -1315,13 +1315,13 @@ namespace BigWalkLanternPercent
                     else
                     {
                         // Primary: priorityScore; deterministic tie-break: ordinal compare of stable key.
-                        tempList.Sort((a, b) =>
+                        unlitBuoys.Sort((a, b) =>
                         {
                             int cmp = a.priorityScore.CompareTo(b.priorityScore);
                             return cmp != 0 ? cmp : string.CompareOrdinal(a.deterministicKey, b.deterministicKey);
                         });
 
-                        UnlitBuoyEntry best = tempList[0];
+                        UnlitBuoyEntry best = unlitBuoys[0];
                         // The key is compared as well as the transform, so that a change is logged
                         // even if the same transform now resolves to a different key.
                         bool changed = currentTrackedBuoy != best.buoyTransform || currentTrackedBuoyKey != best.deterministicKey;
@@ -1340,7 +1340,7 @@ namespace BigWalkLanternPercent
                         if (changed)
                         {
                             Debug.Log($"[LanternPercent] Locked onto shared unlit buoy '{best.deterministicKey}' at (X: {pos.x:F1}, Z: {pos.z:F1}) " +
-                                      $"[SessionSeed={currentSessionSeed}, Remaining={tempList.Count}, Line={CurrentLineLength:F1}m].");
+                                      $"[SessionSeed={currentSessionSeed}, Remaining={unlitBuoys.Count}, Line={CurrentLineLength:F1}m].");
                         }
                     }
                 }
